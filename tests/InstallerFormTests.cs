@@ -24,8 +24,7 @@ namespace FatalFrameIICZ.Tests
         static InstallerFormTests()
         {
             // Mono keeps the registry in files; the machine hive goes to a folder of the tests' own.
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH",
-                Path.Combine(Path.GetTempPath(), "ff2cz-registry-" + Guid.NewGuid().ToString("N")));
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "ff2cz-registry"));
         }
 
         public void Dispose() => Directory.Delete(temp, true);
