@@ -600,7 +600,8 @@ namespace FatalFrameIICZ
             Log("=== INSTALACE DOKONČENA ===", Color.Lime);
             Log("", Color.White);
             Log("Český překlad byl úspěšně nainstalován!", Color.FromArgb(180, 130, 150));
-            if (hasFonts)
+            // Only when the font step ran: it is skipped without fdata_package or the fdata file.
+            if (hasFonts && File.Exists(Path.Combine(fdataDir, FdataFileName)))
                 Log("České fonty s diakritikou nainstalovány.", Color.FromArgb(180, 130, 150));
             Log("", Color.White);
             Log("⚠ Při prvním spuštění je hra v JAPONŠTINĚ.", Color.FromArgb(220, 160, 40));

@@ -93,8 +93,14 @@ namespace FatalFrameIICZ.Tests
             Assert.Equal(Resource("load_inf_06.bin.enc"), File.ReadAllBytes(Path.Combine(game, "archive", "load_inf_06.bin")));
             AssertOriginalTexts(Path.Combine(game, "_czbackup"));
             Assert.Contains("Složka 'fdata_package' nenalezena, fonty přeskočeny.", log);
+            Assert.DoesNotContain("České fonty s diakritikou nainstalovány.", log);
             Assert.Contains("=== INSTALACE DOKONČENA ===", log);
             Assert.Equal(Field<ProgressBar>(form, "progressBar").Maximum, Field<ProgressBar>(form, "progressBar").Value);
+
+            Directory.CreateDirectory(Path.Combine(game, "fdata_package"));
+            log = Click(form, "btnInstall");
+            Assert.Contains("0x8baaa1ce.fdata nenalezen, fonty přeskočeny.", log);
+            Assert.DoesNotContain("České fonty s diakritikou nainstalovány.", log);
         }
 
         [Fact]
@@ -107,6 +113,7 @@ namespace FatalFrameIICZ.Tests
             Assert.Equal(Fdata, File.ReadAllBytes(Path.Combine(game, "fdata_package", "0x8baaa1ce.fdata.original")));
             Assert.Equal(OriginalRdb(), File.ReadAllBytes(Path.Combine(game, "fdata_package", "root.rdb.original")));
             Assert.Contains("1 fontů aktualizováno v RDB", log);
+            Assert.Contains("České fonty s diakritikou nainstalovány.", log);
         }
 
         [Fact]
