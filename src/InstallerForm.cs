@@ -626,10 +626,10 @@ namespace FatalFrameIICZ
             var fontEntries = new uint[count][];
             for (int i = 0; i < count; i++)
             {
-                uint offset = BitConverter.ToUInt32(repackInfoData, 4 + i * 12);
-                uint fontLen = BitConverter.ToUInt32(repackInfoData, 4 + i * 12 + 4);
-                uint metaLen = BitConverter.ToUInt32(repackInfoData, 4 + i * 12 + 8);
-                fontEntries[i] = new[] { offset, fontLen, metaLen };
+                uint id = BitConverter.ToUInt32(repackInfoData, 4 + i * 12);
+                uint offset = BitConverter.ToUInt32(repackInfoData, 4 + i * 12 + 4);
+                uint length = BitConverter.ToUInt32(repackInfoData, 4 + i * 12 + 8);
+                fontEntries[i] = new[] { id, offset, length };
             }
             Log($"  Fontů k instalaci: {count}", Color.Gray);
 
@@ -724,7 +724,7 @@ namespace FatalFrameIICZ
                 ulong blockSize = BitConverter.ToUInt64(rdbData, pos + 8);
                 ulong contentLen = BitConverter.ToUInt64(rdbData, pos + 16);
                 uint tagUint = BitConverter.ToUInt32(rdbData, pos + 32);
-                uint tkid = BitConverter.ToUInt32(rdbData, pos + 36);
+                uint blockId = BitConverter.ToUInt32(rdbData, pos + 36);
                 uint tidHash = BitConverter.ToUInt32(rdbData, pos + 40);
 
                 // The size field excludes the alignment padding, so the step to the next block
@@ -736,11 +736,11 @@ namespace FatalFrameIICZ
                 // Only blocks whose id at offset 36 appears in the repack info and whose hash at
                 // offset 40 equals TKID_G1N are rewritten. All other blocks pass through byte for
                 // byte.
-                if (fontOffsets.ContainsKey(tkid) && tidHash == TKID_G1N)
+                if (fontOffsets.ContainsKey(blockId) && tidHash == TKID_G1N)
                 {
                     // Patch this font TEX entry
-                    long newOffset = fontOffsets[tkid][0];
-                    uint newFontLen = (uint)fontOffsets[tkid][1];
+                    long newOffset = fontOffsets[blockId][0];
+                    uint newFontLen = (uint)fontOffsets[blockId][1];
                     // This is the newOffset minus newFDataSize from the lookup, which is the
                     // entry's position inside fontPatchData. The 64-bit value at 24 there goes
                     // into the same offset 24 of the new header.
@@ -775,7 +775,7 @@ namespace FatalFrameIICZ
                     blockBw.Write(0x0DUL);
                     blockBw.Write(texLen);
                     blockBw.Write(tagUint);
-                    blockBw.Write(tkid);
+                    blockBw.Write(blockId);
                     blockBw.Write(TKID_G1N);
                     blockBw.Write(0x00020000u);
                     if (extra.Length > 0) blockBw.Write(extra);
@@ -848,17 +848,17 @@ namespace FatalFrameIICZ
             var fdataDir = Path.Combine(gamePath, FdataSubPath);
 
             bool hasTextBackup = Directory.Exists(backupDir);
-            bool hasFontBackup1 = File.Exists(Path.Combine(fdataDir, FdataFileName + ".original"));
-            bool hasFontBackup2 = File.Exists(Path.Combine(fdataDir, RdbFileName + ".original"));
+            bool hasFdataBackup = File.Exists(Path.Combine(fdataDir, FdataFileName + ".original"));
+            bool hasRdbBackup = File.Exists(Path.Combine(fdataDir, RdbFileName + ".original"));
 
-            if (!hasTextBackup && !hasFontBackup1 && !hasFontBackup2)
+            if (!hasTextBackup && !hasFdataBackup && !hasRdbBackup)
             {
                 Log("[INFO] Zálohy nenalezeny. Použij ověření souborů přes Steam.", Color.Yellow);
                 return;
             }
 
             // This is 1 or 2. It is never 0, because the case with no backups returned above.
-            int totalSteps = (hasTextBackup ? 1 : 0) + (hasFontBackup1 || hasFontBackup2 ? 1 : 0);
+            int totalSteps = (hasTextBackup ? 1 : 0) + (hasFdataBackup || hasRdbBackup ? 1 : 0);
             progressBar.Maximum = totalSteps * 10;
             progressBar.Value = 0;
 
@@ -894,7 +894,7 @@ namespace FatalFrameIICZ
                 progressBar.Value = step * 10;
             }
 
-            if (hasFontBackup1 || hasFontBackup2)
+            if (hasFdataBackup || hasRdbBackup)
             {
                 step++;
                 Log($"[{step}/{totalSteps}] Obnovuji fontové soubory...", Color.White);
@@ -902,7 +902,7 @@ namespace FatalFrameIICZ
 
                 // The .original font backups are copied back but kept. A later install then reuses
                 // them as the unmodified source.
-                if (hasFontBackup1)
+                if (hasFdataBackup)
                 {
                     var fdataPath = Path.Combine(fdataDir, FdataFileName);
                     var fdataBackup = fdataPath + ".original";
@@ -912,7 +912,7 @@ namespace FatalFrameIICZ
                     Log("  0x8baaa1ce.fdata obnoven", Color.Gray);
                 }
 
-                if (hasFontBackup2)
+                if (hasRdbBackup)
                 {
                     var rdbPath = Path.Combine(fdataDir, RdbFileName);
                     var rdbBackup = rdbPath + ".original";
