@@ -37,8 +37,8 @@ namespace FatalFrameIICZ
 
         private static readonly string[] PossibleValidationPaths = new[]
         {
-            "archive",
-            "fdata_package"
+            TargetSubPath,
+            FdataSubPath
         };
 
         private TextBox txtGamePath;
@@ -333,7 +333,7 @@ namespace FatalFrameIICZ
             {
                 foreach (var subPath in new[] { @"Program Files (x86)\Steam", "SteamLibrary", "Steam" })
                 {
-                    var path = $@"{drive}:\{subPath}\steamapps\common\FatalFrameII";
+                    var path = $@"{drive}:\{subPath}\steamapps\common\{SteamFolderName}";
                     if (ValidateGamePath(path))
                     {
                         txtGamePath.Text = path;
