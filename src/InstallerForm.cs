@@ -1,11 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -349,7 +348,7 @@ namespace FatalFrameIICZ
             {
                 var content = File.ReadAllText(manifestPath);
                 // Parse: "installdir" "FatalFrameII"
-                var match = System.Text.RegularExpressions.Regex.Match(content, @"""installdir""\s+""([^""]+)""");
+                var match = Regex.Match(content, @"""installdir""\s+""([^""]+)""");
                 if (match.Success)
                     return match.Groups[1].Value;
             }
@@ -359,7 +358,7 @@ namespace FatalFrameIICZ
 
         private string[] GetSteamLibraryPaths()
         {
-            var paths = new System.Collections.Generic.List<string>();
+            var paths = new List<string>();
             try
             {
                 // The WOW6432Node key is tried first, then the plain key. Any registry or file
@@ -377,8 +376,8 @@ namespace FatalFrameIICZ
                         if (File.Exists(libFile))
                         {
                             var content = File.ReadAllText(libFile);
-                            var matches = System.Text.RegularExpressions.Regex.Matches(content, @"""path""\s+""([^""]+)""");
-                            foreach (System.Text.RegularExpressions.Match m in matches)
+                            var matches = Regex.Matches(content, @"""path""\s+""([^""]+)""");
+                            foreach (Match m in matches)
                                 paths.Add(m.Groups[1].Value.Replace("\\\\", "\\"));
                         }
                     }
@@ -515,7 +514,7 @@ namespace FatalFrameIICZ
             Log($"[1/{totalSteps}] Načítám a dešifruju textová data...", Color.White);
             // All embedded text data is decrypted before any game file is touched. A missing
             // resource therefore returns before anything is backed up or overwritten.
-            var decryptedFiles = new System.Collections.Generic.Dictionary<string, byte[]>();
+            var decryptedFiles = new Dictionary<string, byte[]>();
             foreach (var pakFile in PakFiles)
             {
                 var encData = ReadResource(assembly, pakFile + ".enc");
@@ -686,7 +685,7 @@ namespace FatalFrameIICZ
             Log($"  {FdataFileName}: {fileSizeMB:F0} MB", Color.Gray);
 
             // Build lookup: id -> (newAbsoluteOffset, length)
-            var fontOffsets = new System.Collections.Generic.Dictionary<uint, long[]>();
+            var fontOffsets = new Dictionary<uint, long[]>();
             for (int i = 0; i < fontEntries.Length; i++)
             {
                 long newOffset = newFDataSize + fontEntries[i][1];
